@@ -4,14 +4,9 @@
  * step to the console callback when one is set.
  */
 #region initialize aten
-using Crestron.DeviceDrivers.API.Discovery;
-using Crestron.DeviceDrivers.API.Exceptions;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.General;
-using SOLNOTEC.SDK.IP;
-using SOLNOTEC.SDK.Serial;
-using CPLLCSDK.SourceInstaller;
 
 using CTimer = Crestron.SimplSharp.CTimer;
 

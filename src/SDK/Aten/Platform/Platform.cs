@@ -11,7 +11,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.Devices;

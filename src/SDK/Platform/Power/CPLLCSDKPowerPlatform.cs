@@ -4,7 +4,6 @@ using System.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Platform.Interfaces;
-using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.SDK;
 
 namespace SOLNOTEC.SDK.Platform.Power;
