@@ -520,7 +520,7 @@ namespace SOLNOTEC.Devices
 							return new List<String> { outletCommand( telnet, outlet, on ) };
 						}, out linkError );
 
-					gotLock = rawResult != null && rawResult[0] != null && Regex.IsMatch( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ) && Regex.Match( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ).Groups["outlet"].Success;
+					gotLock = rawResult != null && rawResult[0] != null && Regex.IsMatch( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ) && Regex.Match( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ).Groups["done"].Success;
 					// When the command counts as accepted, the requested state is recorded with a
 					// ten-second expiry, so updateOutlets keeps it against polls that still show
 					// the old state.
@@ -797,7 +797,7 @@ namespace SOLNOTEC.Devices
 						return null;
 					}
 					Support.SOLNOTECTelnetLogin login = telnet.Login( username, password, "E000:Command not found", Math.Max( 1, responseSeconds ) * 1000 );
-					if (login != Support.SOLNOTECTelnetLogin.Success)
+					if (login != Support.SOLNOTECTelnetLogin.LoggedIn)
 					{
 						// A refused login reports "Refused"; any other non-success reports "login
 						// timeout".

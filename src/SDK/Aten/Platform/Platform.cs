@@ -288,15 +288,16 @@ namespace SOLNOTEC.SDK.Aten.Platform
                 };
 
                 tmp_item.driver = tmp_driver;
-                tmp_item.power = new CPLLCSDKPowerOutlets(this, $"item_{ip.Replace('.', '_').Replace(':', '_')}", addressName, () => tmp_driver.outlets,
-                    (outlet, state) => tmp_driver.setOutlet(outlet, state))
+                tmp_item.power = new CPLLCSDKPowerOutlets(this, $"item_{ip.Replace('.', '_').Replace(':', '_')}", addressName, () => tmp_driver.Outlets.Values,
+                    (outlet, state) => tmp_driver.setOutlet(outlet.Number, state))
                 {
                     Item = addressName,
                     Rows = 48,
                     namesFromDevice = false,
                     name = () => tmp_driver.Name,
                     model = () => tmp_driver.ProductType,
-                    isOnline = () => tmp_driver.Online
+                    isOnline = () => tmp_driver.isOnline,
+                    number = outlet => outlet.Number
                 };
 
                 // The driver callbacks feed the platform: errors go to the base handlers, invalid
@@ -306,9 +307,9 @@ namespace SOLNOTEC.SDK.Aten.Platform
                 tmp_driver.onError = onError;
                 tmp_driver.onInvalidIP = () => onInvalidIP(ip);
                 tmp_driver.onInvalidLogin = () => onInvalidLogin(ip);
-                tmp_driver.onAdd = uv => tmp_item.power.onAdd(uv);
-                tmp_driver.onUpdate = uv => tmp_item.power.onUpdate(uv);
-                tmp_driver.onStatus = uv => tmp_item.power.onStatus(uv);
+                tmp_driver.onAdd = uv => tmp_item.power.read();
+                tmp_driver.onUpdate = uv => tmp_item.power.changed(uv);
+                tmp_driver.onStatus = uv => tmp_item.power.refresh();
 
                 tmp_driver.setConsole(onConsole);
 

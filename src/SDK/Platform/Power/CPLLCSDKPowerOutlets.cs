@@ -346,7 +346,7 @@ public class CPLLCSDKPowerOutlets {
                 return;
             if (!this._powercycles.TryGetValue(outlet, out var check) || check != op)
                 return;
-            op.timer = new SOLNOTECTimer(() => this._on(outlet, op), delay, repeat: false, start: false) {
+            op.timer = new SOLNOTECTimer(() => this._on(outlet, op), delay, autoReset: false) {
                 onException = this._owner.onException,
             };
         }
