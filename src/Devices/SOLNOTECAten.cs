@@ -721,7 +721,7 @@ namespace SOLNOTEC.Devices
 					// record the state for later
 					updates[outlet] = matched.Groups["status"].Value.ToLowerInvariant();
 				}
-				else if (num == 0 && outlet > 1 && matched.Groups["done"].Success)
+				else if (num == 0 && outlet > 1 && Regex.Match( result, "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>>)\\s*$)" ).Groups["done"].Success)
 				{
 					break;
 				}
@@ -761,7 +761,7 @@ namespace SOLNOTEC.Devices
 
             string secondCommand = preferBare ? string.Format( "/maintenance print outlet status #{0}\r\noutlet.status #{0}", outlet ) : string.Format( "outlet.status #{0}\r\n/maintenance print outlet status #{0}", outlet );
 			String secondResult = execute( telnet, secondCommand, "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>>)\\s*$)" );
-			if (secondResult != null && Regex.Match( secondResult, "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>>)\\s*$)" ).Groups["status"].Success)
+			if (secondResult != null && Regex.Match( secondResult, "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>>)\\s*$)" ).Groups["done"].Success)
 			{
 				_useBareStatus = !preferBare;
 			}
@@ -843,7 +843,7 @@ namespace SOLNOTEC.Devices
 			}
 
 			String secondResult = execute( telnet, preferBare ? string.Format( "/device power set outlet #{0} state {1}\r\npower outlets set #{0} {1}", outlet, status ) : string.Format( "power outlets set #{0} {1}\r\n/device power set outlet #{0} state {1}", outlet, status ), "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" );
-			if (secondResult != null && Regex.Match( secondResult, "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ).Groups["outlet"].Success)
+			if (secondResult != null && Regex.Match( secondResult, "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ).Groups["done"].Success)
 			{
 				_useBareOutlet = !preferBare;
 			}
