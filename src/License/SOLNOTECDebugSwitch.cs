@@ -266,7 +266,7 @@ namespace SOLNOTEC.License
 		// displaying message for SOLNOTEC debug logging
 		private void displayLog(String message)
 		{
-			CrestronConsole.PrintLine( _module + " Device Driver (version " + message );
+			CrestronConsole.PrintLine( _module + " Device Driver (version " + driverVersion + ") " + message );
 		}
 		#endregion
 	}

@@ -72,7 +72,7 @@ public abstract class CPLLCSDKPlatform : IDisposable {
 
     // The console is the debug log while tracing is on, and nothing while it is off.
     protected virtual void handleDebug() {
-        this.onConsole = this._debug.isOn ? message => this._debug.Log($"{this._debug.driverVersion}) {message}") : null;
+        this.onConsole = this._debug.isOn ? message => this._debug.Log(message) : null;
     }
 
     protected void useApply(Action<DataDrivenConfigurationController.ApplyConfigurationAction, string> apply) {
