@@ -34,8 +34,8 @@ namespace SOLNOTEC.Tests
             host.args.Configuration.Values["addresses"] = "127.0.0.1:" + Host.freePort();
             host.args.Configuration.Values["login"] = " ";
             host.args.Configuration.Apply();
-            Assert.Equal(Verify.errors_册, host.args.Configuration.Errors["login"]);
-            Assert.Equal(Verify.errors_册, host.args.Configuration.Errors["password"]);
+            Assert.Equal(Verify.loginError, host.args.Configuration.Errors["login"]);
+            Assert.Equal(Verify.loginError, host.args.Configuration.Errors["password"]);
         }
 
         [Fact]

@@ -19,18 +19,18 @@ namespace SOLNOTEC.SDK;
 
 public abstract class CPLLCSDKPlatform : IDisposable {
 
-    protected const string Name_册 = "addresses";
+    protected const string Address_Key = "addresses";
     protected const string addressName = "Aten units";
     protected const string addressIP = "IP address[:port], separated by space, comma or semicolon";
-    protected const string Login_册 = "login";
+    protected const string Login_Key = "login";
     protected const string Login_Visible = "Login";
     protected const string Login_IP = "user name";
     protected const string Login_Instructions = "The user name of the units' telnet login.";
-    protected const string Password_册 = "password";
+    protected const string Password_Key = "password";
     protected const string Password_Visible = "Password";
     protected const string Password_IP = "password";
     protected const string Password_Instructions = "The password of the units' telnet login.";
-    protected const string Polling_册 = "Polling seconds";
+    protected const string Polling_Visible = "Polling seconds";
 
     public Action<string> onConsole;
 
@@ -110,7 +110,7 @@ public abstract class CPLLCSDKPlatform : IDisposable {
 
     protected void onInvalidIP(string ip) {
         onError($"{ip} does not answer.");
-        configTextAPI()[Name_册] = $"{ip} does not answer.";
+        configTextAPI()[Address_Key] = $"{ip} does not answer.";
     }
 
     protected void onInvalidLogin(string ip) {

@@ -5,11 +5,11 @@
 namespace SOLNOTEC.SDK.Plug_in;
 
 public static class Verify {
-    public const string name_册 = "Aten Power";
-    public const string moreInfoURL_册 = "";
-    public const string log_册 = "Aten";
+    public const string name = "Aten Power";
+    public const string moreInfoURL = "";
+    public const string module = "Aten";
     public const string header_册 = "SOLNOTEC.Aten";
-    public const string method_册 = "()";
-    public const string errors_册 = "The unit refused the login and password.";
-    public const string path_册 = "{0}:{1}:{2}";
+    public const string callSuffix = "()";
+    public const string loginError = "The unit refused the login and password.";
+    public const string requestFormat = "{0}:{1}:{2}";
 }

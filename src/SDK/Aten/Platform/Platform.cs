@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// <param name="args">Information from the Crestron device driver that contains connection and driver interfaces.</param>
         /// <param name="resources">The resources that is needed for this driver.</param>
         public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources) :
-            base(args, resources, description, Verify.log_册, Verify.header_册)
+            base(args, resources, description, Verify.module, Verify.header_册)
         {
             // An exception while defining the setup fields is reported through onException rather
             // than escaping the constructor.
@@ -67,7 +67,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
             }
             catch (Exception e)
             {
-                onException(Verify.method_册, e);
+                onException(Verify.callSuffix, e);
             }
         }
 
@@ -76,8 +76,8 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// </summary>
         private static SOLNOTECBaseDevice description = new SOLNOTECBaseDevice
         {
-            Name = Verify.name_册,
-            URL = Verify.moreInfoURL_册
+            Name = Verify.name,
+            URL = Verify.moreInfoURL
         };
 
         /// <summary>
@@ -86,16 +86,16 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// </summary>
         private void defineActions()
         {
-            onConsole?.Invoke($"Platform{Verify.method_册}");
+            onConsole?.Invoke($"Platform{Verify.callSuffix}");
 
             beginPlatform(true);
-            configText().addString(Name_册, addressName, addressIP, string.Empty, true, false);
-            configText().addString(Login_册, Login_Visible, Login_IP, Login_Instructions, false, false);
-            configText().addString(Password_册, Password_Visible, Password_IP, Password_Instructions, false, false);
-            configText().errorsOn(Verify.errors_册, Login_册, Password_册);
+            configText().addString(Address_Key, addressName, addressIP, string.Empty, true, false);
+            configText().addString(Login_Key, Login_Visible, Login_IP, Login_Instructions, false, false);
+            configText().addString(Password_Key, Password_Visible, Password_IP, Password_Instructions, false, false);
+            configText().errorsOn(Verify.loginError, Login_Key, Password_Key);
             // The 30 and 30 here match the 30-second initial value of the pollingSeconds field,
             // and the 3600 is the largest value passed.
-            configText().addPollingSeconds(30, 30, 3600, Polling_册, null);
+            configText().addPollingSeconds(30, 30, 3600, Polling_Visible, null);
             configText().addNativePower();
             endPlatform();
         }
@@ -108,19 +108,19 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// <param name="past">The last step that happened.</param>
         private void onApply(DataDrivenConfigurationController.ApplyConfigurationAction ac, string past)
         {
-            onConsole?.Invoke($"onApply{Verify.log_册},{ac},{past}");
+            onConsole?.Invoke($"onApply{Verify.module},{ac},{past}");
 
             // Being at the `Link` step is a good time to build the database and initialize the system.
             if (isLinkStep(ac, past) && configTextAPI().Count == 0)
             {
                 // Get the login data.
-                string login = configText().getString(Login_册)?.Trim() ?? string.Empty;
+                string login = configText().getString(Login_Key)?.Trim() ?? string.Empty;
                 // The login is trimmed but the password is not, so spaces around the password are
                 // sent exactly as typed.
-                string password = configText().getString(Password_册) ?? string.Empty;
+                string password = configText().getString(Password_Key) ?? string.Empty;
 
                 // Get the IP(s) and ports to use. Use ' ', ';' and ',' as separators for multiple IP addresses.
-                List<KeyValuePair<string, int>> list = breakdown(configText().getString(Name_册) ?? string.Empty);
+                List<KeyValuePair<string, int>> list = breakdown(configText().getString(Address_Key) ?? string.Empty);
                 // With an empty address list no login check happens, but the credentials are still
                 // stored and every existing item is deactivated by updateIPAddresses.
                 if (list.Count > 0)
@@ -174,7 +174,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// <param name="list">The list of IP addresses and ports that this driver should have.</param>
         private void updateIPAddresses(List<KeyValuePair<string, int>> list)
         {
-            onConsole?.Invoke($"updateIPAddresses{Verify.log_册},{list.Count}");
+            onConsole?.Invoke($"updateIPAddresses{Verify.module},{list.Count}");
 
             // The loop works on a snapshot from getItems, so the dictionary lock is not held while
             // items are changed.
@@ -224,7 +224,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// <returns>The list of IP addresses and their ports.</returns>
         private List<KeyValuePair<string, int>> breakdown(string multi_ip)
         {
-            onConsole?.Invoke($"updateIPAddress{Verify.method_册},{multi_ip}");
+            onConsole?.Invoke($"updateIPAddress{Verify.callSuffix},{multi_ip}");
 
             List<KeyValuePair<string, int>> result = new List<KeyValuePair<string, int>>();
 
@@ -259,7 +259,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// <param name="port">The port number to work with.</param>
         private void updateIPAddress(string ip, int port)
         {
-            onConsole?.Invoke($"updateIPAddress{Verify.log_册},{ip},{port}");
+            onConsole?.Invoke($"updateIPAddress{Verify.module},{ip},{port}");
 
             try
             {
@@ -322,7 +322,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
             }
             catch (Exception e)
             {
-                onException(Verify.method_册, e);
+                onException(Verify.callSuffix, e);
             }
         }
 
@@ -332,7 +332,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// <param name="item">The device to link.</param>
         private void updateIPAddress(PlatformItem item)
         {
-            onConsole?.Invoke($"updateIPAddress{Verify.method_册},{item.ip}");
+            onConsole?.Invoke($"updateIPAddress{Verify.callSuffix},{item.ip}");
 
             try
             {
@@ -350,9 +350,9 @@ namespace SOLNOTEC.SDK.Aten.Platform
                     }
 
                     // Build the request to send
-                    string tmp = string.Format(Verify.path_册, past[0], past[1], pollingSeconds);
+                    string tmp = string.Format(Verify.requestFormat, past[0], past[1], pollingSeconds);
                     // The request string combines login, password and polling seconds through
-                    // Verify.path_册. Link is called again only when one of these has changed or
+                    // Verify.requestFormat. Link is called again only when one of these has changed or
                     // last_sent was cleared.
                     if (tmp != item.last_sent)
                     {
@@ -376,7 +376,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
             }
             catch (Exception e)
             {
-                onException(Verify.method_册, e);
+                onException(Verify.callSuffix, e);
             }
         }
 
@@ -410,7 +410,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// <returns>The current list of items.</returns>
         private List<PlatformItem> getItems()
         {
-            onConsole?.Invoke($"getItems{Verify.method_册}");
+            onConsole?.Invoke($"getItems{Verify.callSuffix}");
 
             // The copy is made inside the lock, so callers can iterate it while other threads add
             // entries.
@@ -425,7 +425,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
         /// </summary>
         protected override void handleDebug()
         {
-            onConsole?.Invoke($"handleDebug{Verify.method_册}");
+            onConsole?.Invoke($"handleDebug{Verify.callSuffix}");
 
             base.handleDebug();
 
@@ -443,7 +443,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
             }
             catch (Exception e)
             {
-                onException(Verify.method_册, e);
+                onException(Verify.callSuffix, e);
             }
         }
 
