@@ -507,7 +507,7 @@ namespace SOLNOTEC.Devices
 				String linkError;
 				AtenOutlet outView = null;
 				bool publish = false;
-				bool gotLock = false;
+				bool accepted = false;
 				// Captured before the session; a different value afterwards means Link or Dispose
 				// ran, and the result is discarded.
 				int generation = _activeGeneration;
@@ -520,11 +520,11 @@ namespace SOLNOTEC.Devices
 							return new List<String> { outletCommand( telnet, outlet, on ) };
 						}, out linkError );
 
-					gotLock = rawResult != null && rawResult[0] != null && Regex.IsMatch( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ) && Regex.Match( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ).Groups["done"].Success;
+					accepted = rawResult != null && rawResult[0] != null && Regex.IsMatch( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ) && Regex.Match( rawResult[0], "(?i)(?m)(E000:Command.+\\r?\\n[ \\t]+.*)|(?:^ *(?<done>)\\s*$)" ).Groups["done"].Success;
 					// When the command counts as accepted, the requested state is recorded with a
 					// ten-second expiry, so updateOutlets keeps it against polls that still show
 					// the old state.
-					if (gotLock)
+					if (accepted)
 					{
 						lock (thisLock)
 						{
@@ -543,7 +543,7 @@ namespace SOLNOTEC.Devices
 
 				if (generation != _activeGeneration) return;
 
-				if (!gotLock)
+				if (!accepted)
 				{
 					// Error text: the probe status mapped through controllerError when the session
 					// failed, "timeout" when the command got no reply, otherwise the device's own

@@ -125,8 +125,8 @@ namespace SOLNOTEC.License
 		public void Start()
 		{
 			//get version of the assembly
-			AssemblyName assemblyVersion = _assembly.GetName();
-			String name = assemblyVersion.Name;
+			AssemblyName assemblyName = _assembly.GetName();
+			String name = assemblyName.Name;
 			_driverVersion = SOLNOTECLicenseFiles.driverVersion( _assembly );
 			if (_driverVersion == String.Empty) _driverVersion = "0.0.0.0";
 

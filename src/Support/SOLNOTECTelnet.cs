@@ -1,9 +1,9 @@
 /*
  * Drives a telnet conversation over one SOLNOTECTcp session. The session's receive callback,
- * rxTrace, passes bytes through SOLNOTECTelnetOptions, sends back its negotiation answers, appends
+ * onSessionRx, passes bytes through SOLNOTECTelnetOptions, sends back its negotiation answers, appends
  * the remaining text to rxBuffer and pulses rxLock. Expect, Login and Read consume that buffer on
  * the caller's thread; expectUntil sleeps in Monitor.Wait on rxLock, so new text or a disconnect
- * wakes it. mTimedOut doubles as the session-down flag: Connect clears it, while Disconnect and
+ * wakes it. mDisconnected is the session-down flag: Connect clears it, while Disconnect and
  * the session's drop set it and wake every waiter, which makes isConnected false and Write refuse.
  */
 using System;
@@ -53,7 +53,7 @@ namespace SOLNOTEC.Support
         /// or the session's drop sets it again; volatile because isConnected reads it outside
         /// rxLock.
         /// </summary>
-        private volatile bool mTimedOut = true;
+        private volatile bool mDisconnected = true;
         private SOLNOTECTelnetOptions mOptions = new SOLNOTECTelnetOptions(); // telnet negotiation filter; rx applies Filter before buffering, Write escapes outbound IAC.
 
         #endregion internal state
@@ -70,9 +70,9 @@ namespace SOLNOTEC.Support
 
         /// <summary>
         /// Reads false after a drop even though the session object is still held, because
-        /// onSessionDisconnected has set mTimedOut.
+        /// onSessionDisconnected has set mDisconnected.
         /// </summary>
-        public bool isConnected { get { var session = mSession; return session != null && session.isConnected && !mTimedOut; } }
+        public bool isConnected { get { var session = mSession; return session != null && session.isConnected && !mDisconnected; } }
 
         public bool Connect(string host, int port, int timeoutSeconds)
         {
@@ -89,7 +89,7 @@ namespace SOLNOTEC.Support
                 {
                     onConsole = onConsole,
                     onException = onException,
-                    onRx = rxTrace,
+                    onRx = onSessionRx,
                     onDisconnected = onSessionDisconnected,
                     traceRx = false,                // Telnet owns its own Rx trace, independent of the underlying session.
                     autoReconnect = false,          // Telnet detects drop via onDisconnected.
@@ -99,7 +99,7 @@ namespace SOLNOTEC.Support
                 mSession = session;
                 // Cleared before Link, so if the session drops during Link, the true value set by
                 // onSessionDisconnected stays in place.
-                mTimedOut = false;
+                mDisconnected = false;
 
                 // Both Link's result and the session's isConnected must hold; otherwise Disconnect
                 // removes the half-made session and false is returned.
@@ -217,7 +217,7 @@ namespace SOLNOTEC.Support
                 // reported below and gives null.
                 Regex rx = new Regex(pattern);
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-                // Monitor.Wait releases rxLock while sleeping, so rxTrace can append; each wake
+                // Monitor.Wait releases rxLock while sleeping, so onSessionRx can append; each wake
                 // rescans the whole buffer.
                 lock (rxLock)
                 {
@@ -238,11 +238,11 @@ namespace SOLNOTEC.Support
                         int remaining = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
                         // The buffer is matched before this check, so text that already matches is
                         // still returned after a drop or at the deadline.
-                        if (remaining <= 0 || mTimedOut) break;
+                        if (remaining <= 0 || mDisconnected) break;
                         System.Threading.Monitor.Wait(rxLock, remaining);
                     }
                 }
-                onConsole?.Invoke(aq.qh(-1014775034) + (mTimedOut ? aq.qh(-1014774931) : aq.qh(-1014925904)));
+                onConsole?.Invoke(aq.qh(-1014775034) + (mDisconnected ? aq.qh(-1014774931) : aq.qh(-1014925904)));
             }
             catch (Exception ex)
             {
@@ -284,7 +284,7 @@ namespace SOLNOTEC.Support
                 }
                 // Wakes blocked Expect and Login calls so they return null now rather than waiting
                 // out their timeouts.
-                lock (rxLock) { mTimedOut = true; System.Threading.Monitor.PulseAll(rxLock); }
+                lock (rxLock) { mDisconnected = true; System.Threading.Monitor.PulseAll(rxLock); }
             }
             catch (Exception ex)
             {
@@ -305,11 +305,11 @@ namespace SOLNOTEC.Support
         void onSessionDisconnected()
         {
             onConsole?.Invoke(aq.qh(-1014774650));
-            lock (rxLock) { mTimedOut = true; System.Threading.Monitor.PulseAll(rxLock); }
+            lock (rxLock) { mDisconnected = true; System.Threading.Monitor.PulseAll(rxLock); }
         }
 
         // Every received segment: telnet commands are stripped and answered, the remaining text goes into rxBuffer.
-        void rxTrace(byte[] data)
+        void onSessionRx(byte[] data)
         {
             onConsole?.Invoke(String.Format(aq.qh(-1014774554), data?.Length));
             try

@@ -46,16 +46,16 @@ namespace SOLNOTEC.Support
 			t.Dispose();
 		}
 
-		private void create(double arg, bool autoReset, bool ms)
+		private void create(double interval, bool autoReset, bool ms)
 		{
 			// Seconds are scaled to milliseconds unless ms is set: 2.5 gives 2500, while 250 with
 			// ms set gives 250.
-			double ms2 = ms ? arg : arg * 1000;
+			double milliseconds = ms ? interval : interval * 1000;
 			// Zero, negative and NaN all fail the test, so no timer is created.
-			if (!(ms2 > 0)) return; // no positive interval: the timer never fires
+			if (!(milliseconds > 0)) return; // no positive interval: the timer never fires
 			// Clamped because Timer rejects intervals above Int32.MaxValue.
-			if (ms2 > int.MaxValue) ms2 = int.MaxValue;
-			timer = new Timer(ms2) { AutoReset = autoReset };
+			if (milliseconds > int.MaxValue) milliseconds = int.MaxValue;
+			timer = new Timer(milliseconds) { AutoReset = autoReset };
 			timer.Elapsed += timerCallback;
 			timer.Enabled = true;
 		}

@@ -178,19 +178,19 @@ namespace SOLNOTEC.SDK.Aten.Platform
 
             // The loop works on a snapshot from getItems, so the dictionary lock is not held while
             // items are changed.
-            foreach (PlatformItem port in getItems())
+            foreach (PlatformItem item in getItems())
             {
                 // Items whose IP is in the list are kept or reactivated. Items missing from the
                 // list are deactivated but stay in the dictionary, so a later apply with the same
                 // IP reuses the entry.
-                if (list.Any(pair => pair.Key == port.ip))
+                if (list.Any(pair => pair.Key == item.ip))
                 {
                     // Update the port number for this IP address.
-                    int tmp = list.First(next => next.Key == port.ip).Value;
-                    bool dirty = tmp != port.port || !port.active;
+                    int newPort = list.First(next => next.Key == item.ip).Value;
+                    bool dirty = newPort != item.port || !item.active;
 
-                    port.port = tmp;
-                    port.active = true;
+                    item.port = newPort;
+                    item.active = true;
 
                     // Clear the message to trigger a resend of the poll command.
                     if (dirty)
@@ -198,21 +198,21 @@ namespace SOLNOTEC.SDK.Aten.Platform
                         // A null last_sent never equals the built request string, so the next
                         // updateIPAddress(PlatformItem) calls Link even with unchanged
                         // credentials.
-                        port.last_sent = null;
+                        item.last_sent = null;
                     }
                 }
-                else if (port.active)
+                else if (item.active)
                 {
                     // Delete the item.
-                    lock (port.item)
+                    lock (item.itemLock)
                     {
                         // This is done under the item's lock, so a Link already running for this
                         // unit finishes first, and a later one sees active false and returns.
-                        port.active = false;
-                        port.last_sent = null;
-                        port.driver.Dispose();
+                        item.active = false;
+                        item.last_sent = null;
+                        item.driver.Dispose();
                     }
-                    port.power.stop();
+                    item.power.stop();
                 }
             }
         }
@@ -338,7 +338,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
             {
                 // The per-item lock keeps two links for the same unit, or a link and a
                 // deactivation, from overlapping.
-                lock (item.item)
+                lock (item.itemLock)
                 {
                     // Get the last data.
                     string[] past = credentials;
@@ -350,14 +350,14 @@ namespace SOLNOTEC.SDK.Aten.Platform
                     }
 
                     // Build the request to send
-                    string tmp = string.Format(Verify.requestFormat, past[0], past[1], pollingSeconds);
+                    string request = string.Format(Verify.requestFormat, past[0], past[1], pollingSeconds);
                     // The request string combines login, password and polling seconds through
                     // Verify.requestFormat. Link is called again only when one of these has changed or
                     // last_sent was cleared.
-                    if (tmp != item.last_sent)
+                    if (request != item.last_sent)
                     {
                         // Send to request
-                        item.last_sent = tmp;
+                        item.last_sent = request;
                         item.driver.pollingSeconds = pollingSeconds;
                         // Port 0 from breakdown selects Telnet port 23 here, while Link itself
                         // receives item.port unchanged.
@@ -473,7 +473,7 @@ namespace SOLNOTEC.SDK.Aten.Platform
             /// <summary>
             /// The lock object that serialises linking and deactivation for this one unit.
             /// </summary>
-            public readonly object item = new object();
+            public readonly object itemLock = new object();
         }
     }
 }

@@ -148,12 +148,12 @@ public class CPLLCSDKPowerOutlets {
         }
     }
 
-    internal void _update(IPlatformExtension _) {
+    internal void _update(IPlatformExtension fresh) {
         this._owner._console()?.Invoke($"{nameof(CPLLCSDKPowerOutlets)}.{nameof(_update)}({this.Id})");
-        var request = _ as CPLLCSDKPairedListRelays;
-        var power = _ as CPLLCSDKPairedModel;
-        if (request != null) {
-            this._tile = request;
+        var tile = fresh as CPLLCSDKPairedListRelays;
+        var power = fresh as CPLLCSDKPairedModel;
+        if (tile != null) {
+            this._tile = tile;
         }
         if (power != null) {
             this._power = power;
