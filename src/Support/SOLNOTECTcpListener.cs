@@ -18,7 +18,7 @@ using System.Threading;
 namespace SOLNOTEC.Support
 {
     // Minimal TCP server: listens on a port, accepts peers on a background thread and pumps each peer's stream on its own thread.
-    // BEHAVIOR: Link(ipPort) binds + starts a background accept loop, raising onConnected. multiClient off = a new client supersedes the previous ones; on = many at once (a new connection from the same endpoint replaces that entry). A peer's stream is pumped by its own thread, raising onRx(raw bytes) + onClientRx(remote, bytes); Send(remote, bytes) writes to that peer; Close(remote) drops it, raising onClientDisconnected as its thread exits.
+    // Link(ipPort) binds + starts a background accept loop, raising onConnected. multiClient off = a new client supersedes the previous ones; on = many at once (a new connection from the same endpoint replaces that entry). A peer's stream is pumped by its own thread, raising onRx(raw bytes) + onClientRx(remote, bytes); Send(remote, bytes) writes to that peer; Close(remote) drops it, raising onClientDisconnected as its thread exits.
     public class SOLNOTECTcpListener : IDisposable
     {
         #region callbacks
@@ -144,10 +144,9 @@ namespace SOLNOTEC.Support
             lock (clientLock) { clientMap.TryGetValue(client, out tcpClient); } // snapshot under the lock
             if (tcpClient == null) return false;
 
-            TcpClient offLock = tcpClient;
             // Locking on the peer socket serialises concurrent Sends to that one peer so their
             // bytes don't interleave, while different peers write in parallel.
-            lock (offLock)
+            lock (tcpClient)
             {
                 try
                 {

@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 namespace SOLNOTEC.Support
 {
     // Telnet session layered over SOLNOTECTcp: send/expect scripting, option negotiation and login.
-    // BEHAVIOR: Connect() opens the underlying SOLNOTECTcp; received bytes are stripped of telnet commands and accumulated for Expect()/Read(). Login() answers the user and password prompts until the logged-in text, the refusal text or the timeout.
+    // Connect() opens the underlying SOLNOTECTcp; received bytes are stripped of telnet commands and accumulated for Expect()/Read(). Login() answers the user and password prompts until the logged-in text, the refusal text or the timeout.
     public class SOLNOTECTelnet : IDisposable
     {
         #region callbacks + public settings

@@ -3,7 +3,6 @@
  * it builds that list, reads back the current choice and forwards mode changes to it, logging each
  * step to the console callback when one is set.
  */
-#region initialize aten
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.General;
@@ -20,7 +19,6 @@ namespace SOLNOTEC.SDK.Device
         {
 
         }
-        #endregion
         /// <summary>
         /// Logs, then builds the interlock list from the owner's coverType, a fixed 100, and the
         /// given item and count.

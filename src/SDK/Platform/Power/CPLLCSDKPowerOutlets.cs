@@ -98,7 +98,7 @@ public class CPLLCSDKPowerOutlets {
 
                 // create platform extension
                 var extension = _reset();
-                var tile = extension is CPLLCSDKPairedModel ? this._powerdevice : this._tiledevice as SOLNOTECBaseDevice;
+                var tile = extension is CPLLCSDKPairedModel ? this._powerdevice : this._tiledevice;
                 this._owner.establishPairedDevice(extension, tile);
                 if (publish) {
                     this._owner.onEnd();
@@ -162,7 +162,7 @@ public class CPLLCSDKPowerOutlets {
 
     private void _markAvailable() {
         this._owner._console()?.Invoke($"{nameof(CPLLCSDKPowerOutlets)}.{nameof(_markAvailable)}({this.Id})");
-        var device = this._power != null ? this._powerdevice : (SOLNOTECBaseDevice)_tiledevice;
+        var device = this._power != null ? this._powerdevice : _tiledevice;
         if (this._owner._stopping || device == null || device.isAvailable == true)
             return;
         device.isAvailable = true;   // marks UI available
